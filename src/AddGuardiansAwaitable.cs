@@ -29,6 +29,10 @@ namespace Google.Draroro.Scoping
             {
                 this._targetAwaiter = targetAwaiter;
             }
+
+            public void OnCompleted(System.Action continuation) => _targetAwaiter.OnCompleted(continuation);
+
+            public void UnsafeOnCompleted(System.Action continuation) => _targetAwaiter.UnsafeOnCompleted(continuation);
         }
     }
 }

@@ -18,10 +18,10 @@ namespace Google.Draroro.Scoping
         /// A null reason is passed through unchanged.
         /// </summary>
         public void Invalidate(IScopeInvalidationReason? reason = null)
-            => Scope.Invalidate(reason);
+            => ((IScope)Scope).InvalidateInternal(reason);
 
         public void Invalidate<TReason>()
             where TReason : SingletonReason<TReason>, new()
-            => Scope.Invalidate<TReason>();
+            => ((IScope)Scope).InvalidateInternal(SingletonReason<TReason>.Instance);
     }
 }

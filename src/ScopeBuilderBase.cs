@@ -187,7 +187,7 @@ namespace Google.Draroro.Scoping
         /// </summary>
         protected static void RequireSufficientScopedGuardians(int requiredCount)
         {
-            Require.True(requiredCount <= _expectedScopedGuardianCount, $"Call requires providing {requiredCount} Scoped<T> guardian(s) to {nameof(ScopeBuilder<NA>.WhenActive)}()");
+            Require.True(requiredCount <= _expectedScopedGuardianCount, $"Call requires providing {requiredCount} Scoped<T> guardian(s) to WhenActive()");
         }
 
         protected static ScopeHostedCreatorLogic<T1, T2, T3, TRealScopeHosted> WrapScopeHostedCreator<TRealScopeHosted>(Func<T1, T2, T3, TRealScopeHosted> scopeHostedCreator)

@@ -24,7 +24,7 @@ public abstract class ScopeHost : IScopeHost
         // The untyped builder has no typed guardians; the host guardian plus the extra guardians
         // are the only scopes that bound the built scope.
         return new ScopeBuilder<NA, NA, NA>(this, GetGuardianForHostedScopes(),
-            guardian1: null, guardian2: null, guardian3: null, guardians: guardians);
+            scopedGuardian1: null, scopedGuardian2: null, scopedGuardian3: null, moreGuardians: guardians);
     }
     
     // Begin a ScopeBuilder<>, specifying when and what host the scope will be active under along with any additional guardians.
@@ -34,7 +34,7 @@ public abstract class ScopeHost : IScopeHost
         // The typed guardian is checked for null here so the failure points at the caller, not at
         // activation time.
         return new ScopeBuilder<T1, NA, NA>(this, GetGuardianForHostedScopes(),
-            guardian1: Require.NotNull(guardian1), guardian2: null, guardian3: null, moreGuardians);
+            scopedGuardian1: Require.NotNull(guardian1), scopedGuardian2: null, scopedGuardian3: null, moreGuardians);
     }
     
     // Begin a ScopeBuilder<,>, specifying when and what host the scope will be active under along with any additional guardians.
@@ -44,7 +44,7 @@ public abstract class ScopeHost : IScopeHost
         // Both typed guardians are required; the unused third slot stays null so the builder
         // treats it as absent.
         return new ScopeBuilder<T1, T2, NA>(this, GetGuardianForHostedScopes(),
-            guardian1: Require.NotNull(guardian1), guardian2: Require.NotNull(guardian2), guardian3: null, moreGuardians);
+            scopedGuardian1: Require.NotNull(guardian1), scopedGuardian2: Require.NotNull(guardian2), scopedGuardian3: null, moreGuardians);
     }
     
     // Begin a ScopeBuilder<,,>, specifying when and what host the scope will be active under along with any additional guardians.
@@ -54,8 +54,8 @@ public abstract class ScopeHost : IScopeHost
         // All three typed guardians are required; any further guardians only bound the lifetime
         // and supply no value.
         return new ScopeBuilder<T1, T2, T3>(this, GetGuardianForHostedScopes(),
-            guardian1: Require.NotNull(guardian1), guardian2: Require.NotNull(guardian2),
-            guardian3: Require.NotNull(guardian3), moreGuardians);
+            scopedGuardian1: Require.NotNull(guardian1), scopedGuardian2: Require.NotNull(guardian2),
+            scopedGuardian3: Require.NotNull(guardian3), moreGuardians);
     }
 
     /// <summary>
@@ -86,10 +86,15 @@ public abstract class ScopeHost : IScopeHost
         // Activation begins immediately, so the child is bound to this host's guardian before the
         // caller sees it.
         child.BeginActivation(this, GetGuardianForHostedScopes(), 
-            guardian1 : null, guardian2 : null, guardian3 : null, guardians: moreGuardians);
+            guardian1 : null, guardian2 : null, guardian3 : null, moreGuardians: moreGuardians);
         // The wrapper only marks the child as adopted; activation has already started.
         return new Adopted<TScope>(child);
     }
+
+    // Adopt for callers outside this host, such as a Module activating itself under the top level
+    // scope; the module only names the caller, and becomes neither guardian nor host of the child.
+    internal IAdopted<TScope> AdoptInternal<TScope>(TScope child, IScope[] moreGuardians, IIsModule module)
+        where TScope : class, IScope => Adopt(child, moreGuardians);
 
     protected ScopedEntitySource<T> CreateScopedEntitySource<T>(params IScope[] moreGuardians)
     {
