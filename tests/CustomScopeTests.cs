@@ -13,6 +13,8 @@ public class CustomScopeTests : ScopingTest
 
         public int Port { get; private set; }
 
+        public void End() => Invalidate();
+
         protected override async Task OnActivatingAsync()
         {
             Port = await AddGuardiansAsync(port);
@@ -92,6 +94,13 @@ public class CustomScopeTests : ScopingTest
     [Fact]
     public async Task AScopeThatCannotActivateEndsAndSaysWhy()
     {
+        // Awaited, then ended before it was ever adopted.
+        var unadopted = new Session(_module.Provide(0));
+        Task activation = Within(unadopted.WaitForActivationAsync());
+        unadopted.End();
+        await Assert.ThrowsAsync<ScopeInvalidatedException>(() => activation);
+        Assert.Equal(ScopeInvalidatedAt.BeforeAdoption, unadopted.InvalidationTiming);
+
         var ended = _module.Provide(1);
         ended.Invalidate();
 
