@@ -81,8 +81,6 @@ public sealed class VisibleModule : Module<BssStages.Visible>
 
     public IAdopted<TScope> Take<TScope>(TScope child, params IScope[] guardians)
         where TScope : class, IScope => Adopt(child, guardians);
-
-    public TService Own<TService>(TService service) where TService : class, IScopeHosted => Host(service);
 }
 
 /// <summary>

@@ -12,11 +12,7 @@ namespace Google.Draroro.Utils
         internal static T NotNull<T>(T value, string? message = null,
             [CallerArgumentExpression(nameof(value))] string? expression = null)
         {
-            if (value is null)
-            {
-                throw new InvalidOperationException(FailureMessage(nameof(Check), message, expression + " is null"));
-            }
-
+            True(value is not null, message, expression + " is null");
             return value;
         }
 
