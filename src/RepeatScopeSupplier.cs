@@ -150,10 +150,15 @@ namespace Google.Draroro.Scoping {
         currentScope = _currentScope;
         if (currentScope != _invalidatedScope) {
           // A greedy supplier builds from the precondition continuation; wait until that build has
-          // run so callers see the built scope and not a half-started one.
+          // run so callers see the built scope and not a half-started one. A manual invalidation
+          // can replace that scope before it is built; then wait for the next one.
           while (!currentScope.IsValueCreated) {
             await Task.Yield();
             ThrowIfDisabled();  // do not when end state is in sight
+            if (!currentScope.IsValueCreated && currentScope != _currentScope) {
+              await WaitUntilAvailableAsync(cancellationToken).ConfigureAwait(false);
+              return;
+            }
           }
         }
       }

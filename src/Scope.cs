@@ -667,10 +667,10 @@ namespace Google.Draroro.Scoping
                     {
                         // This guardian became active between the two reads. The same TryUpdate
                         // race decides whether this call or ActivateDependents notifies the
-                        // dependent. A fresh add is reported as AddedPending, so the dependent
-                        // still counts this guardian as pending.
+                        // dependent. A fresh add is reported as AddedPending only when
+                        // ActivateDependents notifies it, so that call counts it down.
                         activateHere = _dependents.TryUpdate(dependent, true, false);
-                        result = added ? IScope.AddDependentResult.AddedPending
+                        result = added ? activateHere ? IScope.AddDependentResult.AddedActive : IScope.AddDependentResult.AddedPending
                             : activateHere ? IScope.AddDependentResult.ExistingNowActive
                             : IScope.AddDependentResult.ExistingUnchanged;
                     }

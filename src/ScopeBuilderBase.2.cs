@@ -69,13 +69,14 @@ namespace Google.Draroro.Scoping
 
         /// <summary>
         /// Consumes this builder, and the hosting builder takes over the same host and guardians. A
-        /// precondition already set here is not passed on to it.
+        /// precondition is set on the hosting builder, so one already set here fails the call.
         /// </summary>
         protected HostingScopeBuilder<T1, T2, TRealScopeHosted> ToHostingScopeBuilder<TRealScopeHosted>(
             ScopeHostedCreatorLogic<T1, T2, TRealScopeHosted> scopeHostedCreatorLogic)
             where TRealScopeHosted : ScopeHosted
         {
             CheckUnused();
+            Check.True(_scopePreconditionLogic == null, "Hosting() cannot follow After()");
             // Marking this builder used ensures that only the returned hosting builder can
             // continue the chain.
             _used = true;
@@ -443,7 +444,7 @@ namespace Google.Draroro.Scoping
                 // The entity comes from AddGuardiansAsync on the returned scoped value, rather
                 // than straight from that value. This ties the provided scope to the one just
                 // returned.
-                return await scope.AddGuardiansAsync(returnedScopedEntity);
+                return await scope.AddGuardiansAsync(returnedScopedEntity).ConfigureAwait(false);
             };
         }
 

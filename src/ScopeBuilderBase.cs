@@ -536,7 +536,7 @@ namespace Google.Draroro.Scoping
                 // A null result stops the provider with a check failure. Without it, a null would
                 // reach AddGuardiansAsync.
                 Check.NotNull(result, $"Provider function for ${scope.Name} cannot return null");
-                return await scope.AddGuardiansAsync(guardian);
+                return await scope.AddGuardiansAsync(guardian).ConfigureAwait(false);
             };
         }
 

@@ -24,6 +24,18 @@ public class ProvidedEntityTests : ScopingTest
         }
 
         public BuiltScopedEntity<Resource> Provide(Resource resource) => WhenActive().JustProvide(resource);
+
+        public BuiltScopedEntity<int> From(Scoped<int> scoped) => WhenActive().BlockingProvideFrom<int>(() => scoped);
+    }
+
+    /// <summary>
+    /// A caller's single thread that is blocked: nothing posted to it ever runs.
+    /// </summary>
+    private sealed class BlockedContext : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback callback, object? state)
+        {
+        }
     }
 
     public sealed class Resource : IDisposable
@@ -42,6 +54,27 @@ public class ProvidedEntityTests : ScopingTest
         Assert.Equal(20, await Within(one));
         Assert.Equal(4, await Within(two));
         Assert.Equal(6, await Within(three));
+    }
+
+    [Fact]
+    public async Task AProviderFromAPendingScopeDoesNotNeedTheCallersContext()
+    {
+        StartVisible();
+        var module = new VisibleModule();
+        ScopedEntitySource<int> source = module.Source<int>();
+        BuiltScopedEntity<int> from;
+        SynchronizationContext.SetSynchronizationContext(new BlockedContext());
+        try
+        {
+            from = new Provider().From(source);
+        }
+        finally
+        {
+            SynchronizationContext.SetSynchronizationContext(null);
+        }
+
+        source.TryProvide(5);
+        Assert.Equal(10, await Within(module.Double(from)));
     }
 
     [Fact]

@@ -19,6 +19,9 @@ public class SupplierTests : ScopingTest
         public RepeatScopeSupplier<Scope> Greedy() =>
             Repeatedly(Build).EachAvailableAfter(PreviousScopeCompletesInvalidation).Greedily();
 
+        public RepeatScopeSupplier<Scope> Gated(Task gate) =>
+            Repeatedly(Build).EachAvailableAfter((_, _) => gate).Greedily();
+
         public RepeatScopeSupplier<Scoped<int>> Lazy() =>
             Repeatedly<int>(previous =>
             {
@@ -70,6 +73,27 @@ public class SupplierTests : ScopingTest
         Scoped<int> entity = lazy.GetCurrentScope();
         Assert.Same(entity, lazy.GetCurrentScope());
         Assert.Equal(2, await Within(new VisibleModule().Double(entity)));
+    }
+
+    [Fact]
+    public async Task AGreedyWaitOutlastsAScopeInvalidatedBeforeItWasBuilt()
+    {
+        // The greedy build after the first precondition is held back on a busy scheduler, so the
+        // scope the waiter sees is replaced before it is built.
+        var exclusive = new ConcurrentExclusiveSchedulerPair().ExclusiveScheduler;
+        var gate = new TaskCompletionSource();
+        var hold = new TaskCompletionSource();
+        RepeatScopeSupplier<Scope> greedy = await Within(Task.Factory.StartNew(
+            () => _module.Gated(gate.Task), CancellationToken.None, TaskCreationOptions.None, exclusive));
+        Task waiting = greedy.WaitUntilAvailableAsync(CancellationToken.None);
+        _ = Task.Factory.StartNew(() => hold.Task.Wait(), CancellationToken.None, TaskCreationOptions.None, exclusive);
+
+        gate.SetResult();
+        greedy.InvalidateCurrentScope();
+        hold.SetResult();
+        await Within(waiting);
+        Assert.True(greedy.GetCurrentScope().IsActive);
+        Assert.Single(_module.Previous);
     }
 
     [Fact]
