@@ -37,12 +37,12 @@ public static class BuiltScopeExtensions
         where TScope
         : class, IScope
     {
-        using var _ = LinkedCancellationToken.Create(adopted.Scope.InvalidationToken, cancellationToken);
+        using var linkedTokenSource = LinkedCancellationToken.Create(adopted.Scope.InvalidationToken, cancellationToken);
 
         try
         {
             await Task
-                .Delay(Timeout.InfiniteTimeSpan, _.Token)
+                .Delay(Timeout.InfiniteTimeSpan, linkedTokenSource.Token)
             ;
         }
         catch (OperationCanceledException)

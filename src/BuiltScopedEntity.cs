@@ -36,12 +36,12 @@ namespace Google.Draroro.Scoping
         internal static BuiltScopedEntity<T> InvalidatedInstance { get; } = new BuiltScopedEntity<T>();
 
         private BuiltScopedEntity()
-            : base($"[inval]<{Namer.Name<T>()}>", initialLifeStage: true)
+            : base($"[inval]<{Namer.Name<T>()}>", invalidated: true)
         {
         }
 
         internal BuiltScopedEntity(IBuiltScopeLogic<T> logic, string name)
-            : base(name, initialLifeStage: false)
+            : base(name, invalidated: false)
         {
             _logic = Check.NotNull(logic);
         }
@@ -125,9 +125,9 @@ namespace Google.Draroro.Scoping
 
             // If the scope never became active there is no entity yet, so disposal is deferred to
             // OnActivatingAsync via RequestedAfterInvalidated.
-            var laterRequestDirection = (WasActive ? EntityDisposalState.Acknowledged : EntityDisposalState.RequestedAfterInvalidated);
+            var stateAfterRequested = WasActive ? EntityDisposalState.Acknowledged : EntityDisposalState.RequestedAfterInvalidated;
 
-            if (_entityDisposalState.CompareAndSet((int)EntityDisposalState.Requested, (int)laterRequestDirection))
+            if (_entityDisposalState.CompareAndSet((int)EntityDisposalState.Requested, (int)stateAfterRequested))
             {
                 if (!WasActive)
                 {

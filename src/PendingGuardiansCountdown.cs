@@ -102,7 +102,7 @@ namespace Google.Draroro.Scoping
         /// <c>true</c> if the count reached zero and <c>false</c> if the countdown is disabled.
         /// </returns>
         [SuppressMessage("ReSharper", "TupleElementNamesAttributeOnLocalFunction")]
-        internal (int IntScopeRevision, ValueTask<bool> WaitTask) EndAdjustCountAndGetWaitTask(
+        internal (int PendingCount, ValueTask<bool> WaitTask) EndAdjustCountAndGetWaitTask(
             int delta, Scope myScope)
         {
             // The net change is delta - 1 because this call also closes the +1 from

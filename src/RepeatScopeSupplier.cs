@@ -2,7 +2,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Google.Draroro.Utils;
-using Logcat = Google.Play.Games.Logging.Logger;
+using Google.Play.Games.Logging;
 
 namespace Google.Draroro.Scoping {
 
@@ -46,7 +46,7 @@ namespace Google.Draroro.Scoping {
     private volatile TScope _previousScope;  // may be any committed or invalidated scope
     private volatile bool _disabled = false;
 
-    private static readonly Logcat _log = Logcat.For<RepeatScopeSupplier<TScope>>();
+    private static readonly Logger _log = Logger.For<RepeatScopeSupplier<TScope>>();
 
     internal RepeatScopeSupplier(
         IScopeHost host,

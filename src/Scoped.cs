@@ -5,7 +5,7 @@ namespace Google.Draroro.Scoping {
     public abstract class Scoped<T> : Scope {
         public static BuiltScopedEntity<T> Invalidated { get; } = BuiltScopedEntity<T>.InvalidatedInstance;
 
-        private protected Scoped(string name, bool initialLifeStage = false) : base(name, initialLifeStage ? ScopeLifeStage.Invalidated : ScopeLifeStage.Pending) { }
+        private protected Scoped(string name, bool invalidated = false) : base(name, invalidated ? ScopeLifeStage.Invalidated : ScopeLifeStage.Pending) { }
 
         /// <summary>
         /// The provided value is read only when a dependent activates, so the source must already
