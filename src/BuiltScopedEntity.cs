@@ -94,8 +94,7 @@ namespace Google.Draroro.Scoping
         {
             await _logic.OnActivatingAsync(this).ConfigureAwait(continueOnCapturedContext: false);
 
-            T entity = await _logic.OperateAsync(this).ConfigureAwait(continueOnCapturedContext: false);
-            _providedEntity = entity;
+            _providedEntity = await _logic.OperateAsync(this).ConfigureAwait(continueOnCapturedContext: false);
 
             // In case of racing between thread X initiating disposal and thread Y providing the entity,
             // ensure we call DisposeEntityAsync here in case we lost the race initiating OnInvalidatedAsync-provided disposal.

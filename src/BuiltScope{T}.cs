@@ -37,9 +37,7 @@ public sealed class BuiltScope<T>
 
     protected override async Task OnActiveAsync()
     {
-        T result = await _logic.OperateAsync(this).ConfigureAwait(continueOnCapturedContext: false);
-
-        _result = result;
+        _result = await _logic.OperateAsync(this).ConfigureAwait(continueOnCapturedContext: false);
         // The result is stored before the flag is set and before invalidation, so DeliverResult
         // never sees the flag without the value.
         _resultAvailable.Value = true;

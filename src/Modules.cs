@@ -101,9 +101,7 @@ namespace Google.Draroro.Scoping
             Require.NotNull(moduleResolvable);
             Require.True(moduleResolvable == sameModuleResolvable);
 
-            // The cast selects the non-generic base type, so the value can be passed to Checked
-            // and stored in the thread-static slots.
-            var programStageScope = (ProgramStageScope)ProgramStageScope<TProgramStageScope>.Instance;
+            var programStageScope = ProgramStageScope<TProgramStageScope>.Instance;
             // This never waits. A pending scope and an invalidated scope both return false here,
             // so the caller can't tell which one it met.
             if (!programStageScope.IsActive)
@@ -234,7 +232,7 @@ namespace Google.Draroro.Scoping
             TProgramStageScope>(CancellationToken cancellationToken)
             where TProgramStageScope : ProgramStageScope<TProgramStageScope>, new()
         {
-            var scope = (ProgramStageScope)ProgramStageScope<TProgramStageScope>.Instance;
+            var scope = ProgramStageScope<TProgramStageScope>.Instance;
             // Only a pending scope is waited for. An invalidated scope is returned as it is, and
             // the module is still resolved under Checked.
             if (scope.IsPending)

@@ -185,7 +185,7 @@ namespace Google.Draroro.Scoping
             var activationFailedMessage = $"${myScope.Name} {FailureMessage}" +
                 $" {oldCount} still pending";
 
-            Scope.Log.Error($"{activationFailedMessage}");
+            Scope.Log.Error(activationFailedMessage);
 
             var fatalFailureException = new InvalidOperationException(activationFailedMessage);
 

@@ -146,7 +146,7 @@ namespace Google.Draroro.Scoping
 
                 // The same thread finding itself already set means constructing TSelf led back
                 // into its own Instance, so waiting would deadlock.
-                if ((Thread?)otherThread == newCreationThread)
+                if (otherThread == newCreationThread)
                 {
                     throw Fatality.Finish("Cyclic path detected while constructing "
                         + $"{Namer.Name<TSelf>()}");
@@ -232,14 +232,11 @@ namespace Google.Draroro.Scoping
         /// </summary>
         private protected TopLevelScope FindTopLevelScope()
         {
-            {
-                var scope = this;
-                return
-                    scope is TopLevelScope topLevelScope ? topLevelScope :
-                    ((IScope?)scope)?.Host is TopLevelScope topLevelScopeHost ? topLevelScopeHost :
-                    throw new InvalidOperationException("Unexpectedly could not locate the associated " +
-                        $"{nameof(TopLevelScope)} from {Name}");
-            }
+            return
+                this is TopLevelScope topLevelScope ? topLevelScope :
+                ((IScope)this).Host is TopLevelScope topLevelScopeHost ? topLevelScopeHost :
+                throw new InvalidOperationException("Unexpectedly could not locate the associated " +
+                    $"{nameof(TopLevelScope)} from {Name}");
         }
 
         internal void Activate(bool checkParentActive = false)

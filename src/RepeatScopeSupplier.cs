@@ -311,8 +311,7 @@ namespace Google.Draroro.Scoping {
       try {
         // Builds from the last committed scope, not from the originator, which is never itself a
         // built scope.
-        IAdopted<TScope> result = _builder(_previousScope);
-        newScope = result.Scope;
+        newScope = _builder(_previousScope).Scope;
       }
       catch (Exception e) {
         _log.Error($"$${_name} scope building threw {e}.");
@@ -351,9 +350,9 @@ namespace Google.Draroro.Scoping {
         OnScopeInvalidated(originator);
       } else {
         _log.Debug($"$${_name} built ${newScope.Name}.");
-        // The cast assumes every built scope is also an IScopeHost; its guardian's token signals
-        // when this scope ends.
-        OnInvalidation((IScopeHost)newScope, () => {
+        // A scope is its own guardian for hosted scopes, so that guardian's token signals when
+        // this scope ends.
+        OnInvalidation(newScope, () => {
           _log.Debug($"$${_name} observed ${newScope.Name} invalidation.");
           OnScopeInvalidated(originator);
         });

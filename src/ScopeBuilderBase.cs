@@ -532,10 +532,9 @@ namespace Google.Draroro.Scoping
             return async (entity1, entity2, entity3, scopeHosted, scope) =>
             {
                 Scoped<TEntity> guardian = await wrappedProviderFunc.Invoke(entity1, entity2, entity3, scopeHosted, scope).ConfigureAwait(false);
-                Scoped<TEntity> result = guardian;
                 // A null result stops the provider with a check failure. Without it, a null would
                 // reach AddGuardiansAsync.
-                Check.NotNull(result, $"Provider function for ${scope.Name} cannot return null");
+                Check.NotNull(guardian, $"Provider function for ${scope.Name} cannot return null");
                 return await scope.AddGuardiansAsync(guardian).ConfigureAwait(false);
             };
         }

@@ -27,7 +27,7 @@ namespace Google.Draroro.Scoping
         {
             // Collapses the eight internal stages into three published ones; an unlisted value
             // throws instead of defaulting.
-            ScopeLifeStage ret = ((InternalLifeStage) _lifeStage.Value) switch
+            return Value switch
             {
                 InternalLifeStage.Unadopted
                 or InternalLifeStage.AdoptionInProgress
@@ -45,7 +45,6 @@ namespace Google.Draroro.Scoping
 
                 _ => throw new System.NotImplementedException("Unimplemented life stage value.")
             };
-            return ret;
         }
 
         /// <summary>
